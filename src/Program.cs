@@ -36,7 +36,7 @@ namespace ImportCSV
                 var configuration = LoadConfiguration();
                 var orderImportService = new OrderImportService(configuration);
 
-                await orderImportService.ProcessOrdersAsync();
+                await orderImportService.ProcessOrdersAsync(args.Contains("/singleorderperrun"));
 
                 // Exits before the optional delay, so /adddelay has no effect when combined with
                 // this switch.

@@ -19,7 +19,11 @@ namespace ImportCSV.Services
             _sage = new OESage300();
         }
 
-        public async Task ProcessOrdersAsync()
+        /// <summary>
+        /// With singleOrderPerRun, stops after the first .csv file it processed, imported or
+        /// failed; the rest stay for the next run.
+        /// </summary>
+        public async Task ProcessOrdersAsync(bool singleOrderPerRun)
         {
             // Lists files only at the top level of the watched folder; an empty folder returns
             // before any session is started.
@@ -42,6 +46,9 @@ namespace ImportCSV.Services
                 if (Path.GetExtension(orderFile) != ".csv")
                     continue;
 
+                // Cleared so that a file failing before it reaches Sage 300 does not log the
+                // response of the file before it.
+                _sage.response = null;
                 try
                 {
                     await ProcessOrderFileAsync(orderFile);
@@ -52,6 +59,9 @@ namespace ImportCSV.Services
                     // a failure while handling the error stops the run.
                     await HandleOrderProcessingErrorAsync(orderFile, ex);
                 }
+
+                if (singleOrderPerRun)
+                    break;
             }
         }
 
@@ -103,8 +113,8 @@ namespace ImportCSV.Services
                     var failedPath = Path.Combine(_config.FailedImportedFileLocation, Path.GetFileName(orderFile));
                     File.Move(orderFile, failedPath);
                     
-                    // Gives order1.csvError.txt for order1.csv; the last Sage response comes
-                    // first, then the exception text.
+                    // Gives order1.csvError.txt for order1.csv; this file's Sage response (null
+                    // when it failed before reaching Sage 300) comes first, then the exception text.
                     var errorPath = failedPath + "Error.txt";
                     var response = JsonConvert.SerializeObject(_sage.response, Formatting.Indented);
                     File.WriteAllText(errorPath, $"{response}\n\n\n{error}");
