@@ -350,7 +350,7 @@ namespace ImportCSV
             response = new Response();
             response.erpUser = username;
             response.telrenixDocumentNumber = OrderID;
-            response.erpServerTimeStamp = saTime;
+            response.erpServerTimeStamp = new DateTimeOffset(saTime, saTimeZone.GetUtcOffset(saTime));
             response.customer = CustomerCode;
 
             try

@@ -98,6 +98,9 @@ namespace ImportCSV.Tests
                 var response = JsonNode.Parse(File.ReadAllText(Path.Combine(Imported, file + "Results.txt")));
                 Assert.True((bool)response["erpStatusForSubmittedDocument"]);
                 Assert.Equal(number, (string)response["allocatedDocumentNumber"]);
+                var stamp = DateTimeOffset.Parse((string)response["erpServerTimeStamp"]);
+                Assert.Equal(TimeSpan.FromHours(2), stamp.Offset);
+                Assert.InRange(DateTimeOffset.UtcNow - stamp, TimeSpan.Zero, TimeSpan.FromMinutes(5));
             }
             var headers = Stored("OE0520");
             Assert.Equal(new[] { "SO-100", "ORD000001" }, headers.Select(h => (string)h["ORDNUMBER"]).OrderByDescending(n => n));
