@@ -264,8 +264,8 @@ namespace ImportCSV
                 customerCode = customerCode?.Trim();
                 if (string.IsNullOrWhiteSpace(customerCode)) return false;
 
-                var readLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadOnly);
-                var view = readLink.OpenView("AR0024");
+                using var readLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadOnly);
+                using var view = readLink.OpenView("AR0024");
                 view.Fields.FieldByName("IDCUST").SetValue(customerCode, false);
                 // Read(false) finds by the key set just before it, without locking.
                 bool found = view.Read(false);
@@ -275,7 +275,7 @@ namespace ImportCSV
             catch (Exception ex)
             {
                 Console.WriteLine($"CustomerExists failed for '{customerCode}': {ex.Message}");
-                return false;
+                throw;
             }
         }
 
@@ -286,8 +286,8 @@ namespace ImportCSV
                 warehouseCode = warehouseCode?.Trim();
                 if (string.IsNullOrWhiteSpace(warehouseCode)) return false;
 
-                var readLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadOnly);
-                var view = readLink.OpenView("IC0370");
+                using var readLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadOnly);
+                using var view = readLink.OpenView("IC0370");
                 view.Fields.FieldByName("LOCATION").SetValue(warehouseCode, false);
                 bool found = view.Read(false);
                 Console.WriteLine($"WarehouseExists('{warehouseCode}') => {found}");
@@ -296,7 +296,7 @@ namespace ImportCSV
             catch (Exception ex)
             {
                 Console.WriteLine($"WarehouseExists failed for '{warehouseCode}': {ex.Message}");
-                return false;
+                throw;
             }
         }
 
@@ -307,8 +307,8 @@ namespace ImportCSV
                 itemCode = itemCode?.Trim();
                 if (string.IsNullOrWhiteSpace(itemCode)) return false;
 
-                var readLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadOnly);
-                var view = readLink.OpenView("IC0310");
+                using var readLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadOnly);
+                using var view = readLink.OpenView("IC0310");
                 view.Fields.FieldByName("ITEMNO").SetValue(itemCode, false);
                 bool found = view.Read(false);
                 Console.WriteLine($"ItemExists('{itemCode}') => {found}");
@@ -317,7 +317,7 @@ namespace ImportCSV
             catch (Exception ex)
             {
                 Console.WriteLine($"ItemExists failed for '{itemCode}': {ex.Message}");
-                return false;
+                throw;
             }
         }
         // Creating New Order
@@ -453,11 +453,12 @@ namespace ImportCSV
                     SafeSetFieldValue(headerView, "EXPDATE", OrderShipDate, false, "Ship Date");
                 }
 
-                // The header is inserted before the lines, and the lines are added under it.
-                headerView.Insert();
-
                 // Enter order line items
                 EnterItems(ImportedOrder);
+
+                // The header is inserted after the lines, so an order with a failing line is not
+                // stored at all.
+                headerView.Insert();
 
                 // Read after the lines are entered, so this is the number Sage 300 actually uses
                 // when ORDNUMBER was blank.
@@ -472,15 +473,17 @@ namespace ImportCSV
             }
             catch (Exception ex)
             {
-                // headerView is used even when the failure came from a line. EnterItems has
-                // already recorded its details, and these assignments replace its code and
-                // message.
+                // A failure from a line has already had its code and message recorded by
+                // EnterItems, and they are kept.
                 int returnCode = headerView.LastReturnCode;
                 string sdkError = GetSdkErrorMessage(headerView, ex);
 
                 response.messageReceivedFromERP = "Telrenix order #" + OrderID + " failed to import into Sage 300.";
-                response.responseErrorCode = returnCode;
-                response.responseErrorMessage = sdkError;
+                if (string.IsNullOrEmpty(response.responseErrorMessage))
+                {
+                    response.responseErrorCode = returnCode;
+                    response.responseErrorMessage = sdkError;
+                }
                 response.erpStatusForSubmittedDocument = false;
 
                 // Rethrow exception
@@ -561,7 +564,10 @@ namespace ImportCSV
                     if (!string.IsNullOrEmpty(detail.LineDiscount))
                     {
                         float discount;
-                        float.TryParse(detail.LineDiscount, out discount);
+                        if (!float.TryParse(detail.LineDiscount, out discount))
+                        {
+                            throw new Exception("Invalid input for Line Discount: " + detail.LineDiscount);
+                        }
                         //Line Discount
                         detailsView.Fields.FieldByName("DISCPER").SetValue(discount, false);
                         detailsView.Update();

@@ -45,7 +45,7 @@ namespace ACCPAC.Advantage
         }
     }
 
-    public class DBLink
+    public class DBLink : IDisposable
     {
         private readonly string companyFolder;
 
@@ -58,9 +58,16 @@ namespace ACCPAC.Advantage
         {
             return new View(companyFolder, viewID);
         }
+
+        /// <summary>
+        /// Holds no handle to release; the files are closed after each read or write.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class View
+    public class View : IDisposable
     {
         // The fields of each view that ImportCSV uses, by type; the other views have none.
         private static readonly Dictionary<string, (ViewFieldType type, string names)[]> Schemas = new Dictionary<string, (ViewFieldType, string)[]>
@@ -85,6 +92,8 @@ namespace ACCPAC.Advantage
         private readonly string companyFolder;
         private readonly string viewID;
         private View[] composed = new View[0];
+        // On an order header: the lines entered under it, stored when the header is.
+        private readonly List<Dictionary<string, object>> lines = new List<Dictionary<string, object>>();
 
         internal View(string companyFolder, string viewID)
         {
@@ -101,6 +110,13 @@ namespace ACCPAC.Advantage
         /// </summary>
         public int LastReturnCode { get; internal set; }
 
+        /// <summary>
+        /// Holds no handle to release, as DBLink.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
         public void Compose(View[] views)
         {
             composed = views;
@@ -109,6 +125,7 @@ namespace ACCPAC.Advantage
         public void RecordCreate(ViewRecordCreate create)
         {
             LastReturnCode = 0;
+            lines.Clear();
             foreach (var field in Fields.All)
                 field.Value = null;
         }
@@ -131,8 +148,8 @@ namespace ACCPAC.Advantage
 
         /// <summary>
         /// An order header gets the company's next number (ORD000001, ORD000002, ...) when it has
-        /// none; an order line is stored under the header it is composed with, priced from its item
-        /// when no unit price was set.
+        /// none and is stored with its lines; an order line, priced from its item when no unit price
+        /// was set, is held by the header it is composed with until the header is stored.
         /// </summary>
         public void Insert()
         {
@@ -151,24 +168,50 @@ namespace ACCPAC.Advantage
                 if (price.Value == null)
                     price.Value = price.Convert(Load("IC0310").First(r => $"{r["ITEMNO"]}" == (string)Fields.FieldByName("ITEM").Value)["UNITPRICE"]);
                 ComputeLineTotal();
+                Header().lines.Add(Record());
+                return;
             }
             records.Add(Record());
-            Save(records);
+            Save(viewID, records);
+            StoreLines();
         }
 
         /// <summary>
-        /// Stores the changes to the record held, an order line with its total computed again.
+        /// Stores the changes to the record held: an order header with the lines entered since, or
+        /// an order line, still held by its header, with its total computed again.
         /// </summary>
         public void Update()
         {
             LastReturnCode = 0;
             if (viewID == "OE0500")
+            {
                 ComputeLineTotal();
+                var held = Header().lines;
+                held[held.FindIndex(r => $"{r["LINENUM"]}" == $"{Fields.FieldByName("LINENUM").Value}")] = Record();
+                return;
+            }
             var record = Record();
-            var keys = viewID == "OE0500" ? new[] { "ORDNUMBER", "LINENUM" } : new[] { "ORDNUMBER" };
             var records = Load(viewID);
-            records[records.FindIndex(r => keys.All(k => $"{r[k]}" == $"{record[k]}"))] = record;
-            Save(records);
+            records[records.FindIndex(r => $"{r["ORDNUMBER"]}" == $"{record["ORDNUMBER"]}")] = record;
+            Save(viewID, records);
+            StoreLines();
+        }
+
+        private View Header()
+        {
+            return composed.First(v => v.viewID == "OE0520");
+        }
+
+        private void StoreLines()
+        {
+            var stored = Load("OE0500");
+            foreach (var line in lines)
+            {
+                line["ORDNUMBER"] = Fields.FieldByName("ORDNUMBER").Value;
+                stored.Add(line);
+            }
+            lines.Clear();
+            Save("OE0500", stored);
         }
 
         private void ComputeLineTotal()
@@ -179,10 +222,7 @@ namespace ACCPAC.Advantage
 
         private Dictionary<string, object> Record()
         {
-            var record = Fields.All.ToDictionary(f => f.Name, f => f.Value);
-            if (viewID == "OE0500")
-                record["ORDNUMBER"] = composed.First(v => v.viewID == "OE0520").Fields.FieldByName("ORDNUMBER").Value;
-            return record;
+            return Fields.All.ToDictionary(f => f.Name, f => f.Value);
         }
 
         internal List<Dictionary<string, object>> Load(string id)
@@ -193,9 +233,9 @@ namespace ACCPAC.Advantage
                 : new List<Dictionary<string, object>>();
         }
 
-        private void Save(List<Dictionary<string, object>> records)
+        private void Save(string id, List<Dictionary<string, object>> records)
         {
-            File.WriteAllText(Path.Combine(companyFolder, viewID + ".json"), JsonConvert.SerializeObject(records, Formatting.Indented));
+            File.WriteAllText(Path.Combine(companyFolder, id + ".json"), JsonConvert.SerializeObject(records, Formatting.Indented));
         }
     }
 

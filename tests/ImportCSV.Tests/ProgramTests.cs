@@ -126,9 +126,10 @@ namespace ImportCSV.Tests
             File.WriteAllText(Path.Combine(Company, "OE0520.json"), "[{\"ORDNUMBER\": \"SO-1\"}]");
             Order("customer.csv", Row("T1", "", "9999", "A1-103/0", "1"));
             Order("warehouse.csv", Row("T2", "", "1200", "A1-103/0", "1", warehouse: "9"));
-            Order("item.csv", Row("T3", "", "1200", "NOPE", "1"));
+            Order("item.csv", Row("T3", "", "1200", "A1-103/0", "1"), Row("T3", "", "1200", "NOPE", "1"));
             Order("quantity.csv", Row("T4", "", "1200", "A1-103/0", "2.5"));
             Order("date.csv", Row("T5", "", "1200", "A1-103/0", "1", date: "2026-13-45"));
+            Order("discount.csv", Row("T9", "", "1200", "A1-103/0", "1", discount: "ten"));
             Order("used.csv", Row("T6", "SO-1", "1200", "A1-103/0", "1"));
             File.WriteAllText(Path.Combine(New, "column.csv"), "ID,Order number,Date,Customer master code,Product code,Quantity\nT7,,2026-12-13,1200,A1-103/0,1\n");
             Order("good.csv", Row("T8", "", "1200", "A1-103/0", "1"));
@@ -144,6 +145,7 @@ namespace ImportCSV.Tests
                 ["item.csv"] = "Item code 'NOPE' does not exist",
                 ["quantity.csv"] = "Invalid input for Quantity: 2.5",
                 ["date.csv"] = "Invalid date format for field ORDDATE",
+                ["discount.csv"] = "Invalid input for Line Discount: ten",
                 ["used.csv"] = "\"responseErrorCode\": 1023",
                 ["column.csv"] = "Header with name 'Order description' was not found"
             };
@@ -156,6 +158,8 @@ namespace ImportCSV.Tests
                 if (file != "column.csv")
                     Assert.Contains("\"erpStatusForSubmittedDocument\": false", log);
             }
+            Assert.Equal(2, Stored("OE0520").Count);    // SO-1 and good.csv's order; no part of a failed one
+            Assert.Single(Stored("OE0500"));
         }
 
         [Fact]
