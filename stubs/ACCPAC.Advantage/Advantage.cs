@@ -154,14 +154,6 @@ namespace ACCPAC.Advantage
         public void Insert()
         {
             LastReturnCode = 0;
-            var records = Load(viewID);
-            if (viewID == "OE0520" && string.IsNullOrEmpty((string)Fields.FieldByName("ORDNUMBER").Value))
-            {
-                var number = records.Count(r => $"{r["ORDNUMBER"]}".StartsWith("ORD")) + 1;
-                while (records.Any(r => $"{r["ORDNUMBER"]}" == $"ORD{number:D6}"))
-                    number++;
-                Fields.FieldByName("ORDNUMBER").Value = $"ORD{number:D6}";
-            }
             if (viewID == "OE0500")
             {
                 var price = Fields.FieldByName("UNITPRICE");
@@ -170,6 +162,14 @@ namespace ACCPAC.Advantage
                 ComputeLineTotal();
                 Header().lines.Add(Record());
                 return;
+            }
+            var records = Load(viewID);
+            if (viewID == "OE0520" && string.IsNullOrEmpty((string)Fields.FieldByName("ORDNUMBER").Value))
+            {
+                var number = records.Count(r => $"{r["ORDNUMBER"]}".StartsWith("ORD")) + 1;
+                while (records.Any(r => $"{r["ORDNUMBER"]}" == $"ORD{number:D6}"))
+                    number++;
+                Fields.FieldByName("ORDNUMBER").Value = $"ORD{number:D6}";
             }
             records.Add(Record());
             Save(viewID, records);
@@ -204,6 +204,8 @@ namespace ACCPAC.Advantage
 
         private void StoreLines()
         {
+            if (lines.Count == 0)
+                return;
             var stored = Load("OE0500");
             foreach (var line in lines)
             {
