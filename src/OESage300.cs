@@ -208,8 +208,7 @@ namespace ImportCSV
                 // Open session with password
                 sessionOE.Open(username, password, companyID, DateTime.Now, 0);
 
-                ACCPAC.Advantage.DBLink tmpLink;
-                tmpLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadWrite);
+                ACCPAC.Advantage.DBLink tmpLink = sessionOE.OpenDBLink(ACCPAC.Advantage.DBLinkType.Company, ACCPAC.Advantage.DBLinkFlags.ReadWrite);
                 // The views are opened on one read-write link. The compose lists below must match
                 // the view relationships that Sage 300 expects, or inserts on the header and
                 // details fail.
