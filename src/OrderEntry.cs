@@ -29,7 +29,7 @@ namespace ImportCSV
             List<Header> ImportedHeader = new List<Header>();
 
             // The file is read in full and closed before any field is copied.
-            using (var reader = new StreamReader(@filePath))
+            using (var reader = new StreamReader(filePath))
             using (var csv = new CsvReader(reader))
             {
                 csv.Configuration.RegisterClassMap<HeaderClassMap>();
@@ -97,7 +97,7 @@ namespace ImportCSV
 
             List<Detail> ImportedDetails = new List<Detail>();
 
-            using (var reader = new StreamReader(@filePath))
+            using (var reader = new StreamReader(filePath))
             using (var csv = new CsvReader(reader))
             {
                 // With header validation off, a missing column leaves its property at the value
