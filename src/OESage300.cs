@@ -21,7 +21,7 @@ namespace ImportCSV
          */
         private static string version = ConfigurationManager.AppSettings["version"];// from config file
         /// <summary>
-        /// Read from config here, but not used by the code shown.
+        /// Read from config here, but not used.
         /// </summary>
         private static string alwaysOverwrite = ConfigurationManager.AppSettings["alwaysOverwrite"]; // from config file
 
